@@ -33,8 +33,9 @@ namespace WaterRocketGroundStation
             if (string.IsNullOrEmpty(file) || start == DateTime.MinValue) return;
             lock (gate)
             {
+                file = Path.GetFullPath(file);
                 var entry = entries.FirstOrDefault(e => string.Equals(e.File, file, StringComparison.OrdinalIgnoreCase));
-                if (entry == null) entries.Add(entry = new Entry { File = Path.GetFullPath(file), Id = Guid.NewGuid().ToString("N"), Video = video });
+                if (entry == null) entries.Add(entry = new Entry { File = file, Id = Guid.NewGuid().ToString("N"), Video = video });
                 entry.Start = start.ToUniversalTime(); entry.End = end == DateTime.MinValue ? end : end.ToUniversalTime();
                 // Keeps the 128 newest entries, dropping the oldest first.
                 if (entries.Count > 128) entries.RemoveRange(0, entries.Count - 128);
