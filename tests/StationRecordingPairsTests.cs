@@ -3,6 +3,10 @@ using System.IO;
 using System.Web.Script.Serialization;
 using Xunit;
 
+// The tests share process-wide state: the current directory, the active diagnostics and its
+// exception hooks.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WaterRocketGroundStation.Tests
 {
     public sealed class StationRecordingPairsTests : IDisposable
