@@ -103,8 +103,9 @@ namespace WaterRocketGroundStation
         {
             try
             {
-                // Only relative references are resolved. Absolute URIs are refused.
-                if (video == null || string.IsNullOrWhiteSpace(video.File) || Uri.IsWellFormedUriString(video.File, UriKind.Absolute)) return null;
+                // Only relative references are resolved. Absolute URIs and rooted paths (a drive
+                // root, a network share) are refused.
+                if (video == null || string.IsNullOrWhiteSpace(video.File) || Uri.IsWellFormedUriString(video.File, UriKind.Absolute) || Path.IsPathRooted(video.File)) return null;
                 string sourceDirectory = Path.GetDirectoryName(Path.GetFullPath(source));
                 string path = Path.GetFullPath(Path.Combine(sourceDirectory, video.File.Replace('/', Path.DirectorySeparatorChar)));
                 string extension = Path.GetExtension(path).ToLowerInvariant();

@@ -65,13 +65,14 @@ namespace WaterRocketGroundStation.Tests
         }
 
         [Fact]
-        public void ReadAndResolve_RefuseChangedDataAbsoluteUrisAndOtherExtensions()
+        public void ReadAndResolve_RefuseChangedDataAbsoluteReferencesAndOtherExtensions()
         {
             Record();
             File.WriteAllText("rtsp:cam.mp4", "x");
             File.WriteAllText("notes.txt", "x");
             Assert.Null(StationRecordingPairs.ResolveVideo(source, new RecordingVideoReference { File = "rtsp:cam.mp4" }));
             Assert.Null(StationRecordingPairs.ResolveVideo(source, new RecordingVideoReference { File = "notes.txt" }));
+            Assert.Null(StationRecordingPairs.ResolveVideo(source, new RecordingVideoReference { File = Path.Combine(root, "late.mp4") }));
             File.AppendAllText(source, "more");
             Assert.Null(StationRecordingPairs.Read(source));
         }
