@@ -32,7 +32,7 @@ namespace WaterRocketGroundStation
         private volatile string directory;
         private int dropped;
         private readonly ConcurrentDictionary<string, int> recentErrors = new ConcurrentDictionary<string, int>();
-        private int repeated, crashWritten;
+        private int repeated, writingCrashPackage;
         private long sequence;
         private int lastUiNotice;
         private int lastIncidentTick;
@@ -200,7 +200,7 @@ namespace WaterRocketGroundStation
             // Only one package is built at a time. FatalException's direct call returns null while
             // a queued package is still running. The flag is cleared in finally so a later failure
             // can write again.
-            if (Interlocked.CompareExchange(ref crashWritten, 1, 0) != 0) return null;
+            if (Interlocked.CompareExchange(ref writingCrashPackage, 1, 0) != 0) return null;
             try
             {
                 Directory.CreateDirectory(directory);
@@ -233,7 +233,7 @@ namespace WaterRocketGroundStation
                 LastPackagePath = packagePath; StorageError = null; return packagePath;
             }
             catch (Exception ex) { StorageError = ex.Message; Enqueue("ERROR", "保存现场包失败", ex.Message, ex); return null; }
-            finally { Interlocked.Exchange(ref crashWritten, 0); }
+            finally { Interlocked.Exchange(ref writingCrashPackage, 0); }
         }
 
         private void Enqueue(string severity, string operation, string message, Exception exception)
