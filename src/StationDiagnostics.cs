@@ -141,7 +141,7 @@ namespace WaterRocketGroundStation
             private readonly string operation;
             private readonly int threshold;
             private readonly Stopwatch clock = Stopwatch.StartNew();
-            internal Stage(string value, int minimum) { operation = value; threshold = minimum; }
+            internal Stage(string name, int minimumMs) { operation = name; threshold = minimumMs; }
             public void Dispose()
             {
                 clock.Stop();
