@@ -256,7 +256,7 @@ namespace WaterRocketGroundStation
                 }
                 // Cheap early reject before building the entry. TryAdd below can still fail when
                 // the queue fills in between, and that is counted too.
-                if (queue.Count >= 512) { Interlocked.Increment(ref dropped); return; }
+                if (queue.Count >= queue.BoundedCapacity) { Interlocked.Increment(ref dropped); return; }
                 string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
                 // The user profile path is replaced so usernames do not appear in messages.
                 if (!string.IsNullOrEmpty(profile)) text = text.Replace(profile, "%UserProfile%");
