@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace WaterRocketGroundStation
@@ -25,7 +26,7 @@ namespace WaterRocketGroundStation
         private sealed class Entry { internal string File, Id; internal bool Video; internal DateTime Start, End; }
         private readonly List<Entry> entries = new List<Entry>();
         private readonly object gate = new object(), writeGate = new object();
-        internal System.Threading.Tasks.Task PendingWrite = System.Threading.Tasks.Task.FromResult(0);
+        internal Task PendingWrite = Task.FromResult(0);
 
         internal void Register(string file, bool video, DateTime start, DateTime end)
         {
@@ -42,7 +43,7 @@ namespace WaterRocketGroundStation
                 // Writes are chained so manifests are rewritten one after another. The
                 // continuation runs even when the previous write faulted, and it runs on the
                 // thread pool.
-                PendingWrite = PendingWrite.ContinueWith(_ => WriteManifests(), System.Threading.Tasks.TaskScheduler.Default);
+                PendingWrite = PendingWrite.ContinueWith(_ => WriteManifests(), TaskScheduler.Default);
             }
         }
         private void WriteManifests()
